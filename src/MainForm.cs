@@ -46,6 +46,8 @@ public class MainForm : Form
         // list.
         _settings.AddToRecent(_currentFilePath);
 
+        // Without Manual the system picks the position and the saved one is lost.
+        StartPosition = FormStartPosition.Manual;
         Width = _settings.WindowWidth;
         Height = _settings.WindowHeight;
         Left = _settings.WindowLeft;
@@ -1159,6 +1161,9 @@ public class MainForm : Form
             _settings.WindowTop = Top;
         }
         _settings.LastOpenedFilePath = _currentFilePath;
+        // The edit window writes the font size straight to the file; keep that value, not the copy
+        // loaded at start.
+        _settings.ScriptEditFontSize = AppSettings.Load().ScriptEditFontSize;
         _settings.Save();
         // The board is saved again on close, even if it has not changed.
         Save(); // 編集中の見出し/行も念のため保存

@@ -12,7 +12,7 @@ public static class ScriptLabelDialog
     /// Returns a new RunnerItem and never mutates source, so a cancelled dialog leaves the caller's
     /// entry untouched; null is returned only on cancel.
     /// </summary>
-    public static RunnerItem? Edit(IWin32Window owner, RunnerItem source, string defaultTextColor, bool isNew)
+    public static RunnerItem? Edit(IWin32Window owner, RunnerItem source, string defaultTextColor, bool addMode)
     {
         // A copy is taken so edits land on the caller's item only after OK; a null source starts
         // from an empty item.
@@ -30,7 +30,7 @@ public static class ScriptLabelDialog
 
         using var form = new Form
         {
-            Text = isNew ? "スクリプト追加" : "スクリプト ラベル / 色 / 属性編集",
+            Text = addMode ? "スクリプト追加" : "スクリプト ラベル / 色 / 属性編集",
             FormBorderStyle = FormBorderStyle.FixedDialog,
             StartPosition = FormStartPosition.CenterParent,
             MinimizeBox = false, MaximizeBox = false,
