@@ -300,33 +300,43 @@ BOOL SetWindowText(HWND h, const uint16_t *text)
     return ok;
 }
 
-BOOL GetWindowRect(HWND h, RECT *rect)
+/* The outer rectangle, border included, in root coordinates (as Windows' GetWindowRect). */
+static int outer_rect(Window w, RECT *rect, int *border)
 {
     XWindowAttributes a;
     Window child;
     int x, y;
-    BOOL ok = 0;
-    if (lock() && attributes(h, &a) && XTranslateCoordinates(dpy, h, root(), 0, 0, &x, &y, &child)) {
-        rect->left = x;
-        rect->top = y;
-        rect->right = x + a.width;
-        rect->bottom = y + a.height;
-        ok = 1;
-    }
+    if (!attributes(w, &a) || !XTranslateCoordinates(dpy, w, root(), 0, 0, &x, &y, &child)) return 0;
+    *border = a.border_width;
+    rect->left = x - a.border_width;
+    rect->top = y - a.border_width;
+    rect->right = x + a.width + a.border_width;
+    rect->bottom = y + a.height + a.border_width;
+    return 1;
+}
+
+static int move_outer(Window w, int x, int y, int width, int height)
+{
+    RECT r;
+    int border;
+    if (!outer_rect(w, &r, &border) || width <= 2 * border || height <= 2 * border) return 0;
+    XMoveResizeWindow(dpy, w, x, y, width - 2 * border, height - 2 * border);
+    XSync(dpy, False);
+    return !x_error;
+}
+
+BOOL GetWindowRect(HWND h, RECT *rect)
+{
+    int border;
+    BOOL ok = lock() && outer_rect(h, rect, &border);
     unlock();
     return ok;
 }
 
 BOOL MoveWindow(HWND h, int x, int y, int width, int height, BOOL repaint)
 {
-    XWindowAttributes a;
-    BOOL ok = 0;
     (void)repaint;
-    if (lock() && attributes(h, &a) && width > 0 && height > 0) {
-        XMoveResizeWindow(dpy, h, x, y, width, height);
-        XSync(dpy, False);
-        ok = !x_error;
-    }
+    BOOL ok = lock() && move_outer(h, x, y, width, height);
     unlock();
     return ok;
 }
@@ -339,7 +349,7 @@ BOOL ShowWindow(HWND h, int cmd)
     if (lock() && shown(h)) was = 1;
     if (dpy && !x_error && h) {
         Atom keep = atom("_FISTRUNNER_RESTORE"), type;
-        int format;
+        int format, border;
         unsigned long n, after;
         unsigned char *data = NULL;
         RECT r;
@@ -347,19 +357,17 @@ BOOL ShowWindow(HWND h, int cmd)
             set_wm_state(h, IconicState);
             XUnmapWindow(dpy, h);
         } else if (cmd == SW_MAXIMIZE) {
-            XWindowAttributes a;
-            Window child;
-            if (attributes(h, &a) && XTranslateCoordinates(dpy, h, root(), 0, 0, &r.left, &r.top, &child)) {
-                long geometry[4] = { r.left, r.top, a.width, a.height };
+            if (outer_rect(h, &r, &border)) {
+                long geometry[4] = { r.left, r.top, r.right - r.left, r.bottom - r.top };
                 XChangeProperty(dpy, h, keep, XA_CARDINAL, 32, PropModeReplace, (unsigned char *)geometry, 4);
             }
             set_wm_state(h, NormalState);
-            XMoveResizeWindow(dpy, h, 0, 0, DisplayWidth(dpy, DefaultScreen(dpy)), DisplayHeight(dpy, DefaultScreen(dpy)));
+            move_outer(h, 0, 0, DisplayWidth(dpy, DefaultScreen(dpy)), DisplayHeight(dpy, DefaultScreen(dpy)));
             XMapRaised(dpy, h);
         } else {
             if (XGetWindowProperty(dpy, h, keep, 0, 4, True, XA_CARDINAL, &type, &format, &n, &after, &data) == Success && data && n == 4) {
                 long *g = (long *)data;
-                XMoveResizeWindow(dpy, h, g[0], g[1], g[2], g[3]);
+                move_outer(h, g[0], g[1], g[2], g[3]);
             }
             if (data) XFree(data);
             set_wm_state(h, NormalState);
