@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace FistRunner.Tests;
@@ -57,22 +58,43 @@ public class LicenseTests
         Assert.False(LicenseState.LoadOrInitialize().IsRegistered);
     }
 
+    /// <summary>Waits for a window of the started program and answers it with a key, as a user would.</summary>
+    private static void Answer(string title, byte key)
+    {
+        var window = nint.Zero;
+        for (var i = 0; i < 300 && window == nint.Zero; i++)
+        {
+            Thread.Sleep(100);
+            window = WindowCommands.FindByTitle(title);
+        }
+        Assert.True(WindowHelper.Activate(window), title);
+        Thread.Sleep(300);
+        NativeMethods.keybd_event(key, 0, 0, nuint.Zero);
+        NativeMethods.keybd_event(key, 0, NativeMethods.KEYEVENTF_KEYUP, nuint.Zero);
+    }
+
     [Fact]
     public void ExpiredTrialAtStartWarnsThenCancelEndsProgramAfterSaving()
     {
-        WriteTrialStart(DateTime.UtcNow.AddDays(-15));
-        var form = new MainForm();
-        string? warning = null, dialog = null;
+        // The program runs in a process of its own: Application.Exit would end this one's dialogs.
+        var home = Path.Combine(AppSettings.DefaultDataDir, "expired-home");
+        var dataDir = Directory.CreateDirectory(Path.Combine(home, "FistRunner")).FullName;
+        File.WriteAllText(Path.Combine(dataDir, "license.json"), JsonSerializer.Serialize(new { TrialStartUtc = DateTime.UtcNow.AddDays(-15) }));
+        var start = new ProcessStartInfo("mono", $"\"{typeof(MainForm).Assembly.Location}\"") { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
 
-        Ui.Run(() => { form.Show(); Ui.Pump(1500); },
-            box => { warning = box.Text; box.DialogResult = DialogResult.OK; },
-            registration => { dialog = registration.GetType().Name; registration.DialogResult = DialogResult.Cancel; });
+        using var program = Process.Start(start)!;
+        try
+        {
+            Answer("ライセンス登録のお願い", 0x0D);
+            while (WindowCommands.FindByTitle("ライセンス登録のお願い") != nint.Zero) Thread.Sleep(100);
+            Answer("ライセンス登録", 0x1B);
+            Assert.True(program.WaitForExit(20000));
+        }
+        finally { if (!program.HasExited) program.Kill(); }
 
-        Assert.Equal("ライセンス登録のお願い", warning);
-        Assert.Equal(nameof(LicenseRegistrationDialog), dialog);
-        Assert.False(form.Visible);
-        Assert.True(File.Exists(AppSettings.SettingsPath));
-        Assert.True(File.Exists(AppSettings.DefaultBoardPath));
+        Assert.True(File.Exists(Path.Combine(dataDir, "settings.json")));
+        Assert.True(File.Exists(Path.Combine(dataDir, "default.fistrun")));
     }
 
     [Fact]
