@@ -9,7 +9,6 @@ public static class KeyboardCommands
     {
         // KEYEVENTF_UNICODE types each UTF-16 unit as a character, independent of the keyboard layout.
         var inputs = text.SelectMany(c => new[] { Key(c, 0), Key(c, NativeMethods.KEYEVENTF_KEYUP) }).ToArray();
-        if (inputs.Length == 0) return;
         NativeMethods.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf(typeof(NativeMethods.INPUT)));
     }
 

@@ -29,9 +29,9 @@ public sealed class LicenseState
     [JsonIgnore]
     public bool IsTrialExpired => DateTime.UtcNow - TrialStartUtc >= TimeSpan.FromDays(TrialDays);
 
-    /// <summary>トライアル残り日数 (0〜14)。</summary>
+    /// <summary>トライアル残り日数 (期限後は 0)。</summary>
     [JsonIgnore]
-    public int TrialDaysRemaining => Math.Max(0, Math.Min(TrialDays, TrialDays - (int)(DateTime.UtcNow - TrialStartUtc).TotalDays));
+    public int TrialDaysRemaining => Math.Max(0, TrialDays - (int)(DateTime.UtcNow - TrialStartUtc).TotalDays);
 
     /// <summary>状態ファイルを読み込む。初回 (ファイルなし) はトライアルを今から開始して保存する。</summary>
     public static LicenseState LoadOrInitialize()

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace FistRunner;
 
 /// <summary>!MMV / !MLC / !MDC / !MRC / !MLK / !MLD / !MLU のマウス操作。座標はスクリーン座標。</summary>
@@ -45,6 +47,6 @@ public static class MouseCommands
             type = NativeMethods.INPUT_MOUSE,
             u = new NativeMethods.InputUnion { mi = new NativeMethods.MOUSEINPUT { dwFlags = f } },
         }).ToArray();
-        NativeMethods.SendInput((uint)inputs.Length, inputs, System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeMethods.INPUT)));
+        NativeMethods.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf(typeof(NativeMethods.INPUT)));
     }
 }
