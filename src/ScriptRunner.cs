@@ -230,7 +230,7 @@ public static class ScriptRunner
             var h = NativeMethods.GetForegroundWindow();
             ctx.HandlerSlots[idx] = h;
             var title = WindowHelper.GetTitle(h);
-            log($"!SH{idx + 1} 現在のフォアグラウンドを保存: \"{title}\" (HWND=0x{h:X})");
+            log($"!SH{idx + 1} 現在のフォアグラウンドを保存: \"{title}\" (HWND=0x{(long)h:X})");
         }
         else if (command.StartsWith("!GFC"))
         {
@@ -246,7 +246,7 @@ public static class ScriptRunner
                 // effect.
                 ctx.TargetHwnd = found;
                 var title = WindowHelper.GetTitle(found);
-                log($"!GFC \"{sub}\" でマッチ: \"{title}\" を前面化 (HWND=0x{found:X})");
+                log($"!GFC \"{sub}\" でマッチ: \"{title}\" を前面化 (HWND=0x{(long)found:X})");
             }
             else
             {

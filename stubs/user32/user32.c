@@ -341,8 +341,8 @@ BOOL MoveWindow(HWND h, int x, int y, int width, int height, BOOL repaint)
     return ok;
 }
 
-/* Returns whether the window was shown before, as Windows does. The size before a maximise is
- * kept in _FISTRUNNER_RESTORE so that a restore brings it back. */
+/* Returns whether the window was shown before, as Windows does. The size before the first
+ * maximise is kept in _FISTRUNNER_RESTORE so that a restore brings it back. */
 BOOL ShowWindow(HWND h, int cmd)
 {
     BOOL was = 0;
@@ -357,7 +357,10 @@ BOOL ShowWindow(HWND h, int cmd)
             set_wm_state(h, IconicState);
             XUnmapWindow(dpy, h);
         } else if (cmd == SW_MAXIMIZE) {
-            if (outer_rect(h, &r, &border)) {
+            /* A second maximise keeps the size kept by the first. */
+            int kept = XGetWindowProperty(dpy, h, keep, 0, 4, False, XA_CARDINAL, &type, &format, &n, &after, &data) == Success && data && n == 4;
+            if (data) XFree(data);
+            if (!kept && outer_rect(h, &r, &border)) {
                 long geometry[4] = { r.left, r.top, r.right - r.left, r.bottom - r.top };
                 XChangeProperty(dpy, h, keep, XA_CARDINAL, 32, PropModeReplace, (unsigned char *)geometry, 4);
             }
@@ -502,6 +505,7 @@ void keybd_event(unsigned char vk, unsigned char scan, unsigned int flags, uintp
 unsigned int SendInput(unsigned int count, INPUT *inputs, int size)
 {
     static const unsigned int buttons[3] = { 1, 3, 2 }; /* left, right, middle */
+    static uint32_t high[2]; /* pending high surrogate, for key up and key down */
     unsigned int done = 0;
     if (size != (int)sizeof(INPUT)) return 0;
     if (lock()) {
@@ -514,8 +518,15 @@ unsigned int SendInput(unsigned int count, INPUT *inputs, int size)
                 }
             } else if (in->type == 1) {
                 int down = !(in->u.ki.dwFlags & KEYEVENTF_KEYUP);
-                if (in->u.ki.dwFlags & KEYEVENTF_UNICODE) type_unicode(in->u.ki.wScan, down);
-                else press_keysym(vk_keysym(in->u.ki.wVk), down);
+                uint32_t c = in->u.ki.wScan;
+                if (!(in->u.ki.dwFlags & KEYEVENTF_UNICODE)) press_keysym(vk_keysym(in->u.ki.wVk), down);
+                /* A high surrogate waits for its low one; the pair is typed as one character. */
+                else if (c >= 0xD800 && c < 0xDC00) high[down] = c;
+                else {
+                    if (c >= 0xDC00 && c < 0xE000 && high[down]) c = 0x10000 + ((high[down] - 0xD800) << 10) + (c - 0xDC00);
+                    high[down] = 0;
+                    type_unicode(c, down);
+                }
             }
             XSync(dpy, False);
         }
