@@ -451,27 +451,38 @@ static void press_keysym(KeySym ks, int down)
     if (kc) XTestFakeKeyEvent(dpy, kc, down, CurrentTime);
 }
 
-/* A spare keycode with no keysyms, borrowed for characters that the keymap lacks (Japanese). */
-static KeyCode spare_keycode(void)
+/* The spare keycodes, with no keysyms or only characters borrowed earlier, lent in turn to
+   characters that the keymap lacks (Japanese): one is remapped only after the others have been
+   used, so a program that reads a key late still finds its character. held[] is what each holds. */
+static KeyCode spare[256];
+static KeySym held[256];
+static int spares = -1, next;
+
+static void find_spares(void)
 {
-    static KeyCode spare;
     int min, max, per;
-    if (spare) return spare;
+    spares = 0;
     XDisplayKeycodes(dpy, &min, &max);
     KeySym *map = XGetKeyboardMapping(dpy, min, max - min + 1, &per);
-    for (int kc = max; kc >= min && !spare; kc--) {
+    for (int kc = max; kc >= min; kc--) {
         int empty = 1;
-        for (int i = 0; i < per; i++) if (map[(kc - min) * per + i] != NoSymbol) empty = 0;
-        if (empty) spare = kc;
+        for (int i = 0; i < per; i++) {
+            KeySym ks = map[(kc - min) * per + i];
+            /* A Unicode keysym beyond Latin-1 was lent by an earlier run on this display. */
+            if (ks != NoSymbol && ks < 0x01000100) empty = 0;
+        }
+        if (empty) spare[spares++] = kc;
     }
     XFree(map);
-    return spare;
 }
 
 static void type_unicode(uint32_t c, int down)
 {
     KeySym ks = c == '\r' || c == '\n' ? XK_Return : c == '\t' ? XK_Tab : c < 0x100 ? c : 0x01000000 | c;
     KeyCode kc = XKeysymToKeycode(dpy, ks);
+    if (spares < 0) find_spares();
+    /* A lent keycode may since hold another character; this client's copy of the map is not refreshed. */
+    for (int i = 0; i < spares; i++) if (spare[i] == kc) kc = 0;
     if (kc) {
         /* A character in the second column of its key (capitals, most symbols) needs Shift. */
         int shift = XkbKeycodeToKeysym(dpy, kc, 0, 0) != ks;
@@ -480,14 +491,22 @@ static void type_unicode(uint32_t c, int down)
         if (shift && !down) press_keysym(XK_Shift_L, 0);
         return;
     }
-    kc = spare_keycode();
-    if (!kc) return;
+    if (!spares) return;
     if (down) {
+        next = (next + 1) % spares;
+        kc = spare[next];
+        held[kc] = ks;
         KeySym both[2] = { ks, ks };
         XChangeKeyboardMapping(dpy, kc, 2, both, 1);
         XSync(dpy, False);
         usleep(20000);
     }
+    /* A key up goes to the keycode that its key down was lent, the latest first. */
+    for (int i = 0; i < spares && !kc; i++) {
+        KeyCode lent = spare[(next - i + spares) % spares];
+        if (held[lent] == ks) kc = lent;
+    }
+    if (!kc) return;
     XTestFakeKeyEvent(dpy, kc, down, CurrentTime);
     XSync(dpy, False);
     /* Clients read the key through the mapping they hold; give them time before it changes again. */
