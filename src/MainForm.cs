@@ -651,9 +651,9 @@ public class MainForm : Form
         var orig = Text;
         Text = $"{orig}   [保存しました]";
         var t = new System.Windows.Forms.Timer { Interval = 1500 };
-        // The timer restores the title and disposes itself after 1.5 s; if the title changes in
-        // the meantime, it is overwritten with the saved text.
-        t.Tick += (_, _) => { Text = orig; t.Stop(); t.Dispose(); };
+        // The timer rebuilds the title and disposes itself after 1.5 s, so a second save or a
+        // file opened in the meantime does not bring back an older title.
+        t.Tick += (_, _) => { UpdateTitle(); t.Stop(); t.Dispose(); };
         t.Start();
     }
 
@@ -766,7 +766,12 @@ public class MainForm : Form
     // ───── 描画 ─────
     private void RenderBoard()
     {
+        // The old board is disposed, not only removed, so each redraw does not leave its window
+        // handles, fonts and menus behind; the tooltip lets go of its old labels as well.
+        var oldBoard = _boardPanel.Controls.Cast<Control>().ToArray();
         _boardPanel.Controls.Clear();
+        _previewTooltip.RemoveAll();
+        foreach (var old in oldBoard) old.Dispose();
         _boardPanel.BackColor = ColorTranslator.FromHtml(_board.BackgroundColor);
 
         while (_board.Columns.Count < _board.ColumnCount) _board.Columns.Add(new RunnerColumn());
@@ -839,6 +844,7 @@ public class MainForm : Form
                 BackColor = isCurrentHeader ? Color.Orange : (isHeaderHit ? Color.Yellow : ColorTranslator.FromHtml(_board.BackgroundColor)),
             };
             headerLabel.ContextMenuStrip = cmenu;
+            headerLabel.Disposed += (_, _) => { cmenu.Dispose(); headerLabel.Font.Dispose(); };
             colFlow.Controls.Add(headerLabel);
 
             for (int i = 0; i < col.Items.Count; i++)
@@ -952,6 +958,9 @@ public class MainForm : Form
         menu.Items.Add(delItem);
 
         label.ContextMenuStrip = menu;
+        // The submenu is disposed by hand as well, because Mono's menu items leave their drop-down
+        // behind.
+        label.Disposed += (_, _) => { move.DropDown.Dispose(); menu.Dispose(); font.Dispose(); openItem.Font.Dispose(); };
 
         // スクリプト本文のプレビュー(マウスオーバー時に浮かぶ ToolTip)
         // 本文の先頭部分と、切り詰めた場合は全行数・全文字数を含める
@@ -994,7 +1003,7 @@ public class MainForm : Form
             var orig = Text;
             Text = $"{orig}   [{fieldName} をコピーしました]";
             var t = new System.Windows.Forms.Timer { Interval = 1500 };
-            t.Tick += (_, _) => { Text = orig; t.Stop(); t.Dispose(); };
+            t.Tick += (_, _) => { UpdateTitle(); t.Stop(); t.Dispose(); };
             t.Start();
         }
         catch (Exception ex)

@@ -77,12 +77,13 @@ public sealed class ScriptEditWindow : Form
             _fontSizeCombo.Items.Add($"{sz} pt");
         }
         // A saved size that is not in FontSizeOptions, such as 13, falls back to 10.5 so the combo
-        // always has a valid selection.
+        // always has a valid selection, and the body is drawn at the size it shows.
         var szIdx = Array.IndexOf(FontSizeOptions, savedSize);
         if (szIdx < 0)
         {
             szIdx = Array.IndexOf(FontSizeOptions, 10.5f);
             if (szIdx < 0) szIdx = 3; // FontSizeOptions[3] == 10.5 がデフォルト位置
+            savedSize = FontSizeOptions[szIdx];
         }
         _fontSizeCombo.SelectedIndex = szIdx;
         // The handler is attached after SelectedIndex is set, so the initial selection does not

@@ -51,7 +51,7 @@ public class BoardEditTests
         Ui.Run(() => Ui.Menu(form, "編集(&E)", "カラム見出しを設定(&H)..."), Ui.Enter("2"), Ui.Enter("  "));
         Assert.Null(Saved.Columns[1].Header);
 
-        Ui.Run(() => Click(menu, "カラム見出し色を変更 (カラム 2)..."), Ui.Press(DialogResult.OK));
+        Ui.Run(() => Click(BoardLabel(form, "2: [未設定]").ContextMenuStrip!.Items, "カラム見出し色を変更 (カラム 2)..."), Ui.Press(DialogResult.OK));
         Ui.Run(() => Ui.Menu(form, "表示(&V)", "背景色を変更(&B)..."), Ui.Press(DialogResult.OK));
         Ui.Menu(form, "表示(&V)", "カラム間の区切り線を表示(&G)");
         var board = Saved;
@@ -133,8 +133,12 @@ public class BoardEditTests
         Label Status() => Ui.Find<Label>(form, l => l.Text.EndsWith("件") || l.Text == "");
         void Press(string button) => Ui.Find<Button>(form, b => b.Text == button).PerformClick();
 
+        var oldLabel = BoardLabel(form, "report");
+        var oldMenu = oldLabel.ContextMenuStrip!;
+        var oldSubmenu = Ui.Item(oldMenu.Items, "移動").DropDown;
         search.Text = "daily";
         Assert.Equal("1 / 3 件", Status().Text);
+        Assert.True(oldLabel.IsDisposed && oldMenu.IsDisposed && oldSubmenu.IsDisposed);
         Assert.Equal(Color.Orange, BoardLabel(form, "1: Daily").BackColor);
         Assert.Equal(Color.Yellow, BoardLabel(form, "daily backup").BackColor);
         Assert.Equal(Color.White.ToArgb(), BoardLabel(form, "report").BackColor.ToArgb());
