@@ -68,7 +68,7 @@ public sealed class ScriptEditWindow : Form
     {
         var labelLbl = new Label { Text = "スクリプト名", AutoSize = true, Location = new Point(14, 18) };
         _labelText = new TextBox { Text = _item.Label, Location = new Point(120, 14), Width = ClientSize.Width - 120 - 175, Font = new Font("Yu Gothic UI", 10f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-        // F-009: スクリプト本文 TextBox 用フォントサイズ選択 (10 => 10.5 => 11 => 12 => ...)。
+        // スクリプト本文 TextBox 用フォントサイズ選択 (10 => 10.5 => 11 => 12 => ...)。
         var savedSize = LoadSavedFontSize();
         var fontSizeLabel = new Label { Text = "サイズ", AutoSize = true, Location = new Point(ClientSize.Width - 160, 18), ForeColor = Color.DimGray, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         _fontSizeCombo = new ComboBox { Location = new Point(ClientSize.Width - 110, 14), Width = 90, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Yu Gothic UI", 9f), Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -89,7 +89,7 @@ public sealed class ScriptEditWindow : Form
         // The handler is attached after SelectedIndex is set, so the initial selection does not
         // re-save the setting.
         _fontSizeCombo.SelectedIndexChanged += (s, e) => OnFontSizeChanged();
-        // 検索バー (F-007): ラベル・サイズコンボの下、本文 TextBox の上に 1 行で配置。
+        // 検索バー: ラベル・サイズコンボの下、本文 TextBox の上に 1 行で配置。
         var searchBar = new Panel { Location = new Point(14, 48), Width = ClientSize.Width - 28, Height = 36, BackColor = Color.FromArgb(255, 252, 220), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
         var searchLabel = new Label { Text = "🔍 検索:", AutoSize = true, Location = new Point(6, 8), Font = new Font("Yu Gothic UI", 9f, FontStyle.Bold) };
         _searchText = new TextBox { Location = new Point(72, 6), Width = 280, Font = new Font("Yu Gothic UI", 10f) };
@@ -125,7 +125,7 @@ public sealed class ScriptEditWindow : Form
             if (!string.IsNullOrEmpty(_lastQuery)) RebuildHits();
         };
 
-        // F-008: 行数 / 文字数カウンター (本文 TextBox 直下、ボタン行との間)。
+        // 行数 / 文字数カウンター (本文 TextBox 直下、ボタン行との間)。
         _statsLabel = new Label
         {
             Text = "",
@@ -222,7 +222,7 @@ public sealed class ScriptEditWindow : Form
     }
 
     /// <summary>
-    /// F-008: 本文 TextBox の現在内容から行数 / 文字数を計算してステータスバーへ反映する。
+    /// 本文 TextBox の現在内容から行数 / 文字数を計算してステータスバーへ反映する。
     /// </summary>
     private void UpdateStats()
     {
@@ -378,7 +378,7 @@ public sealed class ScriptEditWindow : Form
         _scriptText.Focus();
     }
 
-    // F-009: 編集ダイアログの本文 TextBox 用フォントサイズ。10 => 10.5 => 11 => 12 => ... と刻む。
+    // 編集ダイアログの本文 TextBox 用フォントサイズ。10 => 10.5 => 11 => 12 => ... と刻む。
     private static readonly float[] FontSizeOptions = new float[] { 8f, 9f, 10f, 10.5f, 11f, 12f, 14f, 16f, 18f, 20f };
 
     /// <summary>
