@@ -517,7 +517,7 @@ public class MainForm : Form
         editMenu.DropDownItems.Add(setHeaderItem);
 
         var addScriptItem = new ToolStripMenuItem("スクリプト追加(&L)...");
-        addScriptItem.Click += (_, _) => PromptAddMemo();
+        addScriptItem.Click += (_, _) => PromptAddScript();
         editMenu.DropDownItems.Add(addScriptItem);
 
         editMenu.DropDownItems.Add(new ToolStripSeparator());
@@ -806,7 +806,7 @@ public class MainForm : Form
 
             var cmenu = new ContextMenuStrip();
             var addHere = new ToolStripMenuItem($"このカラムにスクリプト追加 (カラム {columnIndex + 1})");
-            addHere.Click += (_, _) => AddMemoToColumn(columnIndex);
+            addHere.Click += (_, _) => AddScriptToColumn(columnIndex);
             cmenu.Items.Add(addHere);
             var addHeader = new ToolStripMenuItem($"カラム見出しを設定 (カラム {columnIndex + 1})");
             addHeader.Click += (_, _) => {
@@ -850,7 +850,7 @@ public class MainForm : Form
             for (int i = 0; i < col.Items.Count; i++)
             {
                 var item = col.Items[i];
-                colFlow.Controls.Add(BuildMemoLabel(item, col, columnIndex, i));
+                colFlow.Controls.Add(BuildScriptLabel(item, col, columnIndex, i));
             }
 
             grid.Controls.Add(colFlow, columnIndex, 0);
@@ -859,7 +859,7 @@ public class MainForm : Form
         _boardPanel.Controls.Add(grid);
     }
 
-    private Control BuildMemoLabel(RunnerItem item, RunnerColumn col, int columnIndex, int itemIndex)
+    private Control BuildScriptLabel(RunnerItem item, RunnerColumn col, int columnIndex, int itemIndex)
     {
         Color fg = !string.IsNullOrEmpty(item.TextColor) ? ColorTranslator.FromHtml(item.TextColor) : ColorTranslator.FromHtml(_board.DefaultTextColor);
         Color bg = ColorTranslator.FromHtml(_board.BackgroundColor);
@@ -979,8 +979,8 @@ public class MainForm : Form
     {
         // The window is modeless; the save callback saves and redraws, and the run callback hides
         // this form and ends the application after the run.
-        var focusWindow = new ScriptEditWindow(item, () => { Save(); RenderBoard(); }, () => RequestRunAndClose(item));
-        focusWindow.Show(this);
+        var editWindow = new ScriptEditWindow(item, () => { Save(); RenderBoard(); }, () => RequestRunAndClose(item));
+        editWindow.Show(this);
     }
 
     private async void RequestRunAndClose(RunnerItem item)
@@ -1075,15 +1075,15 @@ public class MainForm : Form
         RenderBoard();
     }
 
-    private void PromptAddMemo()
+    private void PromptAddScript()
     {
         var input = SimpleInputDialog.Prompt(this, "スクリプト追加", $"追加先カラム番号 (1〜{_board.ColumnCount}):", "1");
         if (input == null) return;
         if (!int.TryParse(input, out int n) || n < 1 || n > _board.ColumnCount) return;
-        AddMemoToColumn(n - 1);
+        AddScriptToColumn(n - 1);
     }
 
-    private void AddMemoToColumn(int columnIndex)
+    private void AddScriptToColumn(int columnIndex)
     {
         var newItem = ScriptLabelDialog.Edit(this, null, _board.DefaultTextColor, addMode: true);
         if (newItem == null) return;
