@@ -147,7 +147,7 @@ public class MainForm : Form
             var (c, i) = _searchHits[_searchCurrentIdx];
             // A stale hit whose column or item index is now out of range leaves no target; the
             // cursor then stays where RebuildSearchHits put it, on the first hit.
-            if (c < _board.Columns.Count) cursorTarget = i < 0 ? (object)_board.Columns[c] : (_board.Columns[c].Items.Count > i ? _board.Columns[c].Items[i] : null);
+            if (c < _board.Columns.Count) cursorTarget = i < 0 ? _board.Columns[c] : (_board.Columns[c].Items.Count > i ? _board.Columns[c].Items[i] : null);
         }
         RebuildSearchHits();
         if (cursorTarget != null)
@@ -155,7 +155,7 @@ public class MainForm : Form
             for (int n = 0; n < _searchHits.Count; n++)
             {
                 var (c, i) = _searchHits[n];
-                object target = i < 0 ? _board.Columns[c] : (object)_board.Columns[c].Items[i];
+                object target = i < 0 ? _board.Columns[c] : _board.Columns[c].Items[i];
                 // Reference comparison is intended: two items with the same label are still
                 // different hits.
                 if (target == cursorTarget)
@@ -648,8 +648,7 @@ public class MainForm : Form
     private void FileSave()
     {
         Save();
-        var orig = Text;
-        Text = $"{orig}   [保存しました]";
+        Text = $"{Text}   [保存しました]";
         var t = new System.Windows.Forms.Timer { Interval = 1500 };
         // The timer rebuilds the title and disposes itself after 1.5 s, so a second save or a
         // file opened in the meantime does not bring back an older title.
@@ -1000,8 +999,7 @@ public class MainForm : Form
         try
         {
             Clipboard.SetText(text);
-            var orig = Text;
-            Text = $"{orig}   [{fieldName} をコピーしました]";
+            Text = $"{Text}   [{fieldName} をコピーしました]";
             var t = new System.Windows.Forms.Timer { Interval = 1500 };
             t.Tick += (_, _) => { UpdateTitle(); t.Stop(); t.Dispose(); };
             t.Start();

@@ -56,7 +56,7 @@ public static class WindowHelper
         // Simulate Alt key press/release to allow foreground change
         NativeMethods.keybd_event(0x12, 0, 0, nuint.Zero);
         // Key-up must follow the key-down, or the system is left with Alt held down.
-        NativeMethods.keybd_event(0x12, 0, 2, nuint.Zero);
+        NativeMethods.keybd_event(0x12, 0, NativeMethods.KEYEVENTF_KEYUP, nuint.Zero);
 
         return NativeMethods.SetForegroundWindow(hwnd);
     }
